@@ -34,9 +34,9 @@ static class Program
 
         Character lox = Spawn<Humanoid>("Lox(Clone)", 100F, 250F, true);
         ZDO zdo = lox.GetComponent<ZNetView>().GetZDO();
-        zdo.Set("zenberen_twb_alltamed_v160", true);
-        zdo.Set("zenberen_twb_alltamed_basehp_v160", 100F);
-        zdo.Set("zenberen_twb_alltamed_maxhp_v160", 500F);
+        zdo.Set(Plugin.PreviousMarker, true);
+        zdo.Set(Plugin.PreviousBaseKey, 100F);
+        zdo.Set(Plugin.PreviousMaxKey, 500F);
         Console.WriteLine("6. lox with an x5 record: " + Health(lox));
         Second();
         Console.WriteLine("   next scan: " + Health(lox));
