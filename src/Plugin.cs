@@ -124,20 +124,20 @@ namespace Zenberen.TamedCreatureBalance
         {
             record = new HealthRecord();
             if (!zdo.GetBool(marker, false)) return false;
-            float inferred = baseKey == null ? 0F : zdo.GetFloat(baseKey, 0F);
-            float current = zdo.GetFloat(maxKey, 0F);
-            float normal = inferred;
+            float savedNormal = baseKey == null ? 0F : zdo.GetFloat(baseKey, 0F);
+            float savedMaximum = zdo.GetFloat(maxKey, 0F);
+            float normal = savedNormal;
             // Falls back to inferring the normal value from the stored maximum, e.g. a maximum of
             // 500 under the x5 record gives 100. The legacy record has no base key, so it always
             // takes this path.
-            if (!Positive(normal) || !Positive(normal * factor)) normal = current / factor;
+            if (!Positive(normal) || !Positive(normal * factor)) normal = savedMaximum / factor;
             float target = normal * factor;
             if (!Positive(normal) || !Positive(target)) return false;
             record = new HealthRecord
             {
                 Normal = normal,
                 Maximum = target,
-                NeedsRepair = inferred != normal || current != target
+                NeedsRepair = savedNormal != normal || savedMaximum != target
             };
             return true;
         }
