@@ -390,13 +390,13 @@ namespace Zenberen.TamedCreatureBalance
                 if (___m_character == null || __0 != 3 || !string.Equals(Utils.GetPrefabName(___m_character.gameObject), "Wolf", StringComparison.Ordinal)) return;
                 if (___m_levelSetups == null || ___m_levelSetups.Count < 2) return;
                 LevelEffects.LevelSetup first = ___m_levelSetups[0];
-                LevelEffects.LevelSetup two = ___m_levelSetups[1];
-                if (first == null || two == null) return;
-                two.m_hue = first.m_hue;
-                two.m_saturation = first.m_saturation;
-                two.m_value = first.m_value;
-                two.m_setEmissiveColor = first.m_setEmissiveColor;
-                two.m_emissiveColor = first.m_emissiveColor;
+                LevelEffects.LevelSetup second = ___m_levelSetups[1];
+                if (first == null || second == null) return;
+                second.m_hue = first.m_hue;
+                second.m_saturation = first.m_saturation;
+                second.m_value = first.m_value;
+                second.m_setEmissiveColor = first.m_setEmissiveColor;
+                second.m_emissiveColor = first.m_emissiveColor;
             }
         }
 
